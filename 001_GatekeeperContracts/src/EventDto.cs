@@ -1,0 +1,27 @@
+using Gatekeeper.Domain;
+
+namespace Gatekeeper.Contracts;
+
+/// <summary>
+/// AdmissionMode defaults to Dynamic, so callers that omit it get Dynamic; it sits last because an
+/// optional positional parameter must follow the required ones.
+/// </summary>
+public record EventDto(
+    Guid Id,
+    string Name,
+    DateTimeOffset StartsAt,
+    DateTimeOffset EndsAt,
+    EventStatus Status,
+    string QrPublicKeyBase64,
+    AdmissionMode AdmissionMode = AdmissionMode.Dynamic);
+
+/// <summary>
+/// No check here that EndsAt is after StartsAt; the record accepts any pair.
+/// </summary>
+public record CreateEventRequest(
+    string Name,
+    DateTimeOffset StartsAt,
+    DateTimeOffset EndsAt,
+    AdmissionMode AdmissionMode = AdmissionMode.Dynamic);
+
+public record EventAdmissionRequest(AdmissionMode AdmissionMode);

@@ -1,0 +1,32 @@
+using Gatekeeper.Client;
+using Gatekeeper.Contracts.Models;
+using Gatekeeper.Contracts;
+using Gatekeeper.Domain;
+using Microsoft.UI.Xaml;
+using Microsoft.Win32;
+using QRCoder;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage;
+using GkAttendanceStatus = Gatekeeper.Contracts.Models.AttendanceStatus;
+using Windows.Storage.Pickers;
+using Button = Microsoft.UI.Xaml.Controls.Button;
+
+namespace Gatekeeper.Desktop.Pages;
+
+/// <summary>
+/// One preview row per imported source row; Cells and Messages are single strings, so callers join
+/// multiple values before building it.
+/// </summary>
+public sealed record ImportRowDisplay(
+    int RowNumber, string Status, string Cells, string Messages);
+
+public sealed class ColumnMapping
+{
+    public string Column { get; init; } = "";
+    public List<string> Fields { get; } = new();
+    /// <summary>
+    /// Typed as object so a list selection can bind directly; expected to hold one of Fields, or
+    /// null when unmapped.
+    /// </summary>
+    public object? Field { get; set; }
+}
