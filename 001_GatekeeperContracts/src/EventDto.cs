@@ -3,8 +3,8 @@ using Gatekeeper.Domain;
 namespace Gatekeeper.Contracts;
 
 /// <summary>
-/// AdmissionMode defaults to Dynamic, so callers that omit it get Dynamic; it sits last because an
-/// optional positional parameter must follow the required ones.
+/// AdmissionMode defaults to ConfirmIdentity, so callers that omit it get ConfirmIdentity; it sits
+/// last because an optional positional parameter must follow the required ones.
 /// </summary>
 public record EventDto(
     Guid Id,
@@ -13,7 +13,7 @@ public record EventDto(
     DateTimeOffset EndsAt,
     EventStatus Status,
     string QrPublicKeyBase64,
-    AdmissionMode AdmissionMode = AdmissionMode.Dynamic);
+    AdmissionMode AdmissionMode = AdmissionMode.ConfirmIdentity);
 
 /// <summary>
 /// No check here that EndsAt is after StartsAt; the record accepts any pair.
@@ -22,6 +22,6 @@ public record CreateEventRequest(
     string Name,
     DateTimeOffset StartsAt,
     DateTimeOffset EndsAt,
-    AdmissionMode AdmissionMode = AdmissionMode.Dynamic);
+    AdmissionMode AdmissionMode = AdmissionMode.ConfirmIdentity);
 
 public record EventAdmissionRequest(AdmissionMode AdmissionMode);

@@ -1,16 +1,27 @@
 namespace Gatekeeper.Domain;
 
 public enum SystemRole { SuperAdmin, Support }
-public enum StaffRole { EventManager, RegistrationDesk, GateStaff }
+
+/// <summary>
+/// Numbered from 1, so an unset value of 0 matches no role.
+/// </summary>
+public enum StaffRole { Admin = 1, EventManager = 2, RegistrationDesk = 3, GateStaff = 4 }
 public enum EventStatus { Draft, Active, Closed }
-public enum BadgeStatus { Active, Revoked }
+
+public enum BadgeStatus { NotPrinted, Printed, HandedOver, Revoked }
 public enum ProvisioningJobStatus { Pending, Running, Succeeded, Failed }
 public enum DeviceType { Mobile, Integration, PrinterAgent }
+
+public enum AttendeeState { None, In, Out }
+
 /// <summary>
 /// Only In changes presence to In; ScanEvaluator treats any state other than In as absent for Out
 /// scans.
 /// </summary>
-public enum ScanDirection { In, Out }
+/// <summary>
+/// Starts at 1, so a default value of 0 is not a valid direction.
+/// </summary>
+public enum ScanDirection { In = 1, Out = 2 }
 
 /// <summary>Outcome of processing one scan. The set is closed: clients switch on these.</summary>
 public enum ScanResult
@@ -18,6 +29,9 @@ public enum ScanResult
     /// <summary>
     /// Values 0–9 are admitted outcomes; IsDenied relies on every denial being numbered 10 or
     /// above, so new denials must be appended after Replay.
+    /// </summary>
+    /// <summary>
+    /// Values below 10 are accepted scan results or warnings; values from 10 up are rejections.
     /// </summary>
     Ok,
     DuplicateIn,
@@ -29,6 +43,16 @@ public enum ScanResult
     WrongEvent,
     Revoked,
 }
+
+public enum AdmissionMode { ConfirmIdentity, Automatic }
+
+public enum UserStatus { Active, Disabled }
+
+public enum DeviceMode { Desk, GateIn, GateOut }
+
+public enum HandoverReason { Initial, Reissue }
+
+public enum ReissueReason { Lost, Damaged, Corrected, Other }
 
 public static class StaffRoleExtensions
 {

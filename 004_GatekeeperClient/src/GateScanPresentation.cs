@@ -32,11 +32,11 @@ public static class GateScanPresentation
         => result.IsWarning() ? DuplicateHold : ResultHold(result.IsDenied(), admitted);
 
     /// <summary>
-    /// Only a clean, admittable preview auto-admits, and only in direct mode. Anything else
+    /// Only a clean, admittable preview auto-admits, and only in automatic mode. Anything else
     /// stays the operator's decision.
     /// </summary>
     public static bool ShouldAutoAdmit(AdmissionMode mode, LocalScanResult preview)
-        => mode == AdmissionMode.Direct
+        => mode == AdmissionMode.Automatic
            && preview.Result == ScanResult.Ok
            && preview.Admittable;
 }

@@ -134,8 +134,9 @@ public sealed class OfflineGate
         var confirmed = result.IsDenied ? isOverride && admit : admit;
         if (attendee is not null && confirmed)
         {
+            // An admitted override moves the attendee the way the scan went: in for In, out for Out.
             var newState = result.IsDenied
-                ? direction == ScanDirection.In ? AttendeeState.Outside : AttendeeState.Inside
+                ? direction == ScanDirection.In ? AttendeeState.In : AttendeeState.Out
                 : result.NewState;
 
             var updated = attendee with { CurrentState = newState, LastScanAt = now };
@@ -175,7 +176,7 @@ public sealed class OfflineGate
         {
             if (!BadgeCode.IsValid(payload))
             {
-                return (null, new(ScanResult.InvalidSignature, AttendeeState.NotArrived, false));
+                return (null, new(ScanResult.InvalidSignature, AttendeeState.None, false));
             }
 
             // Linear search over every cached attendee. If a code appears more than once, the
@@ -185,7 +186,7 @@ public sealed class OfflineGate
 
             if (match is null)
             {
-                return (null, new(ScanResult.UnknownBadge, AttendeeState.NotArrived, false));
+                return (null, new(ScanResult.UnknownBadge, AttendeeState.None, false));
             }
 
             // The current code carries the attendee's badge version; a retired code carries version 0.
@@ -211,7 +212,7 @@ public sealed class OfflineGate
             var lastScan = subject is null ? null : _recent.GetValueOrDefault(subject.Id);
             var context = new ScanContext(
                 entity,
-                subject?.CurrentState ?? AttendeeState.NotArrived,
+                subject?.CurrentState ?? AttendeeState.None,
                 subject?.LastScanAt,
                 lastScan?.DeviceId,
                 lastScan?.DeviceId != DeviceId ? lastScan?.At : null);
@@ -221,7 +222,7 @@ public sealed class OfflineGate
         else
         {
             result = ScanEvaluator.Evaluate(payload, EventId, PublicKey, direction, now,
-                new ScanContext(null, AttendeeState.NotArrived, null, null, null));
+                new ScanContext(null, AttendeeState.None, null, null, null));
         }
 
         return (subject, result);
