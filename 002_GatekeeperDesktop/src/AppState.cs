@@ -13,14 +13,14 @@ namespace Gatekeeper.Desktop;
 public static class AppState
 {
     /// <summary>This device's ID, or <see cref="Guid.Empty"/> before activation.</summary>
-    public static Guid DeviceId => Device?.Id ?? Guid.Empty;
+    public static Guid DeviceId => Device?.DeviceId ?? Guid.Empty;
     public static Uri ApiBaseAddress { get; set; } = new Uri(
         Environment.GetEnvironmentVariable("GATEKEEPER_API") ?? "https://gatekeeper-api.example");
     public static GatekeeperApiClient Api { get; private set; } = new(ApiBaseAddress);
     public static OfflineStore? Store { get; private set; }
 
     /// <summary>This device's paired identity; null until activated.</summary>
-    public static (Guid Id, byte[] Token)? Device { get; set; } = SecureStore.LoadDevice();
+    public static (Guid DeviceId, byte[] Private)? Device { get; set; } = SecureStore.LoadDevice();
 
     public static EventDto? CurrentEvent { get; set; }
     public static OfflineGate? Gate { get; set; }

@@ -12,10 +12,10 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
 using Windows.UI.Core;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Gatekeeper.Desktop;
-
-public enum ScannerMode { Keyboard, Serial }
 
 public sealed class ScannerSettings
 {

@@ -88,7 +88,7 @@ public static class Fmt
 		StaffRole.Admin => "Admin",
 		StaffRole.EventManager => "Event manager",
 		StaffRole.RegistrationDesk => "Registration desk",
-		StaffRole.GateScanner => "Gate scanner",
+		StaffRole.GateStaff => "Gate scanner",
 		_ => role.ToString(),
 	};
 
@@ -130,7 +130,7 @@ public static class Fmt
 	public static string UserEvents(StaffRole role, IReadOnlyList<Guid>? ids) => role switch
 	{
 		StaffRole.Admin => "All events",
-		StaffRole.EventManager or StaffRole.GateScanner => ids is null || ids.Count == 0
+		StaffRole.EventManager or StaffRole.GateStaff => ids is null || ids.Count == 0
 			? "No events assigned"
 			: string.Join(", ", ids.Select(id => EventNames.TryGetValue(id, out var name) ? name : "(another event)")),
 		_ => "Device's event",
@@ -192,17 +192,17 @@ public static class Fmt
 			{
 				case ScanResult.Ok: return "ADMITTED";
 				case ScanResult.DuplicateIn: return "DUPLICATE · ALREADY IN";
-				case ScanResult.DuplicateOut: return "DUPLICATE · ALREADY OUT";
+				case ScanResult.OutWithoutIn: return "DUPLICATE · ALREADY OUT";
 			}
 		}
 
 		return result switch
 		{
-			ScanResult.DeniedOldBadgeVersion => "DENIED · OLD BADGE",
-			ScanResult.DeniedRevoked => "DENIED · USED ELSEWHERE",
-			ScanResult.DeniedWrongEvent => "DENIED · NOT OUR BADGE",
-			ScanResult.DeniedUnknownBadge => "DENIED · UNKNOWN BADGE",
-			ScanResult.DeniedOtherEvent => "DENIED · OTHER EVENT",
+			ScanResult.Revoked => "DENIED · OLD BADGE",
+			ScanResult.Replay => "DENIED · USED ELSEWHERE",
+			ScanResult.InvalidSignature => "DENIED · NOT OUR BADGE",
+			ScanResult.UnknownBadge => "DENIED · UNKNOWN BADGE",
+			ScanResult.WrongEvent => "DENIED · OTHER EVENT",
 			_ => "DENIED BY STAFF",
 		};
 	}

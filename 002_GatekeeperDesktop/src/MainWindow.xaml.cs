@@ -22,8 +22,8 @@ public sealed partial class MainWindow : Window
     {
         var role = AppState.Api.CurrentUser?.Role;
         var hasEvent = AppState.CurrentEvent is not null;
-        var canSeeEvents = role is StaffRole.Admin or StaffRole.Supervisor or StaffRole.Auditor;
-        var gateOnly = role == StaffRole.Auditor;
+        var canSeeEvents = role is StaffRole.Admin or StaffRole.EventManager or StaffRole.GateStaff;
+        var gateOnly = role == StaffRole.GateStaff;
 
         Nav.IsPaneVisible = true;
 
@@ -42,8 +42,8 @@ public sealed partial class MainWindow : Window
         UserRole.Text = role is { } r ? Fmt.RoleName(r) : "";
         Avatar.Text = displayName.Length > 0 ? displayName.Substring(0, 1).ToUpperInvariant() : "?";
 
-        UsersItem.Visibility = role is StaffRole.Admin or StaffRole.Supervisor ? Visibility.Visible : Visibility.Collapsed;
-        EventsItem.Visibility = role is StaffRole.Admin or StaffRole.Supervisor ? Visibility.Visible : Visibility.Collapsed;
+        UsersItem.Visibility = role is StaffRole.Admin or StaffRole.EventManager ? Visibility.Visible : Visibility.Collapsed;
+        EventsItem.Visibility = role is StaffRole.Admin or StaffRole.EventManager ? Visibility.Visible : Visibility.Collapsed;
 
         // The separator divides "Your events" from the open event's sections, so it needs both.
         EventSeparator.Visibility = hasEvent && EventsItem.Visibility == Visibility.Visible

@@ -287,7 +287,7 @@ public sealed class GatekeeperApiClient
         => PutAsync<BadgeTypeDto>($"/events/{eventId}/badge-types/{id}", req, ct);
     public async Task DeleteBadgeTypeAsync(Guid eventId, Guid id, CancellationToken ct = default)
         => await EnsureAsync(await _http.DeleteAsync($"/events/{eventId}/badge-types/{id}", ct));
-    public Task<byte[]> PreviewBadgeTypeAsync(Guid eventId, Guid id, Guid? attendeeId, CancellationToken ct = default)
+    public Task<byte[]> PreviewBadgeTypeAsync(Guid eventId, Guid id, Guid? attendeeId = null, CancellationToken ct = default)
         => PostBytesAsync($"/events/{eventId}/badge-types/{id}/preview" + (attendeeId is null ? "" : $"?attendeeId={attendeeId}"), ct);
     public Task<byte[]> RenderBadgeAsync(Guid eventId, Guid attendeeId, Guid? badgeTypeId = null, CancellationToken ct = default)
         => PostBytesAsync($"/events/{eventId}/attendees/{attendeeId}/badge/render" + (badgeTypeId is null ? "" : $"?badgeTypeId={badgeTypeId}"), ct);

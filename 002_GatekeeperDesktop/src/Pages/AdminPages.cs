@@ -1,5 +1,4 @@
 using Gatekeeper.Client;
-using Gatekeeper.Contracts.Models;
 using Gatekeeper.Contracts;
 using Gatekeeper.Domain;
 using Microsoft.UI.Xaml;
@@ -7,7 +6,6 @@ using Microsoft.Win32;
 using QRCoder;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
-using GkAttendanceStatus = Gatekeeper.Contracts.Models.AttendanceStatus;
 using Windows.Storage.Pickers;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 

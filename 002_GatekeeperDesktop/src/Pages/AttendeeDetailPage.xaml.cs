@@ -22,7 +22,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
 
         // Staff in this role only view the attendee: editing, the photo
         // and the badge actions stay hidden.
-        if (AppState.Api.CurrentUser?.Role == Gatekeeper.Domain.StaffRole.Viewer)
+        if (AppState.Api.CurrentUser?.Role == Gatekeeper.Domain.StaffRole.GateStaff)
         {
             EditDetails.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             PhotoButton.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
@@ -89,8 +89,8 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         StatePillText.Foreground = Fmt.PillFg(a.CurrentState);
         StatePillText.Text = a.CurrentState switch
         {
-            Gatekeeper.Domain.AttendeeState.Inside => "INSIDE",
-            Gatekeeper.Domain.AttendeeState.Left => "LEFT",
+            Gatekeeper.Domain.AttendeeState.In => "INSIDE",
+            Gatekeeper.Domain.AttendeeState.Out => "LEFT",
             _ => "NOT ARRIVED",
         };
         CountryText.Text = $"{Fmt.CountryName(a.CountryCode)} ({a.CountryCode})";
@@ -106,7 +106,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         PrintTarget.Text = $"Prints on: {PrintFlow.Describe()}";
         BadgeInfo.Text = Fmt.Badge(a.BadgeStatus, a.BadgeVersion);
         DeleteButton.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-        StateInfo.Text = a.CurrentState == Gatekeeper.Domain.AttendeeState.NotArrived
+        StateInfo.Text = a.CurrentState == Gatekeeper.Domain.AttendeeState.None
             ? "Not arrived"
             : $"{a.CurrentState} · last scan {a.LastScanAt?.LocalDateTime:g}";
         SetBadgeButtons(true);
@@ -530,9 +530,9 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             }
             Saved.Text = $"Sending to {printer}…";
             await PrintFlow.PrintAsync(pdf, printer, $"Badge · {_attendee.FirstName} {_attendee.LastName}");
-            // The badge is marked printed only while it is Active, and only after PrintAsync has
+            // The badge is marked printed only while it is NotPrinted, and only after PrintAsync has
             // returned.
-            if (_attendee.BadgeStatus == Gatekeeper.Domain.BadgeStatus.Active)
+            if (_attendee.BadgeStatus == Gatekeeper.Domain.BadgeStatus.NotPrinted)
             {
                 // Mark this badge as printed.
                 _attendee = await AppState.Api.MarkBadgePrintedAsync(AppState.CurrentEvent.Id, _attendee.Id);
@@ -554,6 +554,11 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             PrintTarget.Text = $"Prints on: {PrintFlow.Describe()}";
         }
     }
+
+    /// <summary>The attendee's badge PDF, rendered by the server, or null with nothing loaded.</summary>
+    async Task<byte[]?> RenderAsync() => _attendee is null || AppState.CurrentEvent is null
+        ? null
+        : await AppState.Api.RenderBadgeAsync(AppState.CurrentEvent.Id, _attendee.Id);
 
     async void PreviewBadge_Click(object sender, RoutedEventArgs e)
     {

@@ -40,7 +40,7 @@ public sealed partial class AttendeesPage : Page
     private AttendeeQuery Query() => new(
         Country: string.IsNullOrWhiteSpace(Country.Text) ? null : Country.Text.Trim().ToUpperInvariant(),
         RoleId: (Role.SelectedItem as RoleDto)?.Id,
-        CurrentState: State.SelectedItem is string s && Enum.TryParse<AttendeeState>(s, out var st) ? st : null,
+        State: State.SelectedItem is string s && Enum.TryParse<AttendeeState>(s, out var st) ? st : null,
         BadgeStatus: null,
         Search: string.IsNullOrWhiteSpace(Search.Text) ? null : Search.Text.Trim(),
         Page: _page, PageSize: PageSize);

@@ -82,7 +82,7 @@ public sealed partial class CountryLogPage : Page
                 : $"{arrived:N0} of {data.Counts.Matching:N0} arrived ({ArrivedBar.Value:P0})";
 
             InsideList.ItemsSource = data.Rows.Items
-                .Where(x => x.Attendee.CurrentState == AttendeeState.Inside)
+                .Where(x => x.Attendee.CurrentState == AttendeeState.In)
                 .OrderByDescending(x => x.LastScan?.ScannedAt)
                 .ToList();
             ActivityList.ItemsSource = data.Rows.Items

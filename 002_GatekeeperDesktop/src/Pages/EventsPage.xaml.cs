@@ -122,7 +122,7 @@ public sealed partial class EventsPage : Page
                 new DateTimeOffset(StartsOn.Date.Value.Date, TimeZoneInfo.Local.GetUtcOffset(StartsOn.Date.Value.Date)),
                 new DateTimeOffset(EndsOn.Date.Value.Date.AddDays(1).AddSeconds(-1), TimeZoneInfo.Local.GetUtcOffset(EndsOn.Date.Value.Date)),
                 (NewEventAdmissionMode.SelectedItem as ComboBoxItem)?.Tag as string == "Automatic"
-                    ? AdmissionMode.Automatic : AdmissionMode.DualConfirm));
+                    ? AdmissionMode.Automatic : AdmissionMode.ConfirmIdentity));
             // select the new event
             await LoadAsync(created.Id);
             // The main window keeps its own event list, which has to be reloaded separately after
@@ -180,7 +180,7 @@ public sealed partial class EventsPage : Page
         try
         {
             var updated = await AppState.Api.UpdateEventAdmissionAsync(_selected.Id,
-                new EventAdmissionRequest(combo.SelectedIndex == 1 ? AdmissionMode.Automatic : AdmissionMode.DualConfirm));
+                new EventAdmissionRequest(combo.SelectedIndex == 1 ? AdmissionMode.Automatic : AdmissionMode.ConfirmIdentity));
             // The server's copy replaces the local one so later edits use the saved mode.
             _selected = updated;
             ShowAdmissionMode(updated.AdmissionMode);

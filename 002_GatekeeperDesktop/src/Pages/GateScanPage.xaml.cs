@@ -80,7 +80,7 @@ public sealed partial class GateScanPage : Page
             Clock.Text = DateTime.Now.ToString("HH:mm");
             _clock.Start();
             // Kiosk accounts go straight into full screen.
-            if (AppState.Api.CurrentUser?.Role == StaffRole.GateOperator) SetFullScreen(true);
+            if (AppState.Api.CurrentUser?.Role == StaffRole.GateStaff) SetFullScreen(true);
         };
         // Leaving the page always returns to overlapped mode and shows the sidebar again. It also
         // stops the result reset, so a pending ShowIdle never runs on a page that is gone.
@@ -329,11 +329,11 @@ public sealed partial class GateScanPage : Page
         Line1.Text = a is null ? "" : (Countries.ByCode(a.CountryCode)?.Name ?? a.CountryCode) + " · " + a.RoleName;
         Line2.Text = a is null ? "" : $"{a.Organisation} · badge v{a.BadgeVersion} · {a.BadgeStatus}";
         Line3.Text = a?.LastScanAt is { } last ? $"Last scan {last.LocalDateTime:g}" : "";
-        // This is true only for NotFromThisSystem or UnknownAttendee whose raw text neither starts
+        // This is true only for InvalidSignature or UnknownBadge whose raw text neither starts
         // with "V1." nor passes BadgeCode.LooksLikeCode. For example, a product barcode read by
         // mistake is shown as INVALID instead of as an unknown attendee.
         var oldOrUnknownBadge = r.Result is
-            ScanResult.NotFromThisSystem or ScanResult.UnknownAttendee
+            ScanResult.InvalidSignature or ScanResult.UnknownBadge
             && _lastPayload is { } raw
             && !(raw.StartsWith("V1.", StringComparison.Ordinal) || Gatekeeper.Domain.Security.BadgeCode.LooksLikeCode(raw));
         // The order of checks matters. Not-a-badge wins first, then preview, then a staff denial
@@ -343,18 +343,18 @@ public sealed partial class GateScanPage : Page
             : !r.Admitted && r.Admittable ? ("DENIED", "DENIED BY GATE STAFF", "ErrorBrush")
             : r.Result switch
             {
-                ScanResult.Success when direction == ScanDirection.Out => ("OUT", "EXIT RECORDED · PERSON IS OUTSIDE", "InfoBrush"),
-                ScanResult.Success => ("IN", "ENTRY APPROVED · PERSON IS INSIDE", "SuccessBrush"),
-                ScanResult.AlreadyIn => ("DUPLICATE", "ALREADY INSIDE · NO STATE CHANGE", "ErrorBrush"),
-                ScanResult.AlreadyOut => ("DUPLICATE", "ALREADY OUTSIDE · NO STATE CHANGE", "ErrorBrush"),
+                ScanResult.Ok when direction == ScanDirection.Out => ("OUT", "EXIT RECORDED · PERSON IS OUTSIDE", "InfoBrush"),
+                ScanResult.Ok => ("IN", "ENTRY APPROVED · PERSON IS INSIDE", "SuccessBrush"),
+                ScanResult.DuplicateIn => ("DUPLICATE", "ALREADY INSIDE · NO STATE CHANGE", "ErrorBrush"),
+                ScanResult.OutWithoutIn => ("DUPLICATE", "ALREADY OUTSIDE · NO STATE CHANGE", "ErrorBrush"),
                 _ => (r.Admitted ? "OVERRIDE" : "DENIED", r.Admitted ? $"ADMITTED BY OVERRIDE · {r.Result}" : Describe(r.Result), "ErrorBrush"),
             };
         ResultState.Text = state;
         ResultTitle.Text = title;
         ResultDetail.Text = $"{DateTime.Now:HH:mm:ss} · {(direction == ScanDirection.In ? "ENTRY" : "EXIT")} gate · recorded by {AppState.Api.CurrentUser?.Username}"
             + (oldOrUnknownBadge ? " · The scanner read “" + Shorten(_lastPayload) + "”, which is not a badge from this system (it looks like a product or other barcode). Scan the QR code on the attendee's badge."
-               : r.Result == ScanResult.AlreadyIn ? " · This attendee was already inside before the scan."
-               : r.Result == ScanResult.AlreadyOut ? " · This attendee was already outside before the scan."
+               : r.Result == ScanResult.DuplicateIn ? " · This attendee was already inside before the scan."
+               : r.Result == ScanResult.OutWithoutIn ? " · This attendee was already outside before the scan."
                : r.IsDenied && !r.Admitted ? " · " + Detail(r.Result) : "");
         if (oldOrUnknownBadge) AttendeeName.Text = "Not a badge";
         var brush = colour switch { "SuccessBrush" => StageGreen, "InfoBrush" => StageBlue, "WarningBrush" => StageAmber, _ => StageRed };
@@ -362,9 +362,9 @@ public sealed partial class GateScanPage : Page
         // after ResultHold.
         ShowStage(brush, previewOnly ? null : GateScanPresentation.ResultHold(r.Result, r.Admitted));
         AdmitButton.Visibility = previewOnly ? Visibility.Visible : Visibility.Collapsed;
-        // Override is offered only after a recorded denial for Revoked or ReplayedCode. Other
+        // Override is offered only after a recorded denial for Revoked or Replay. Other
         // denials offer no way to admit.
-        OverrideButton.Visibility = !previewOnly && r.IsDenied && !r.Admitted && r.Result is ScanResult.Revoked or ScanResult.ReplayedCode ? Visibility.Visible : Visibility.Collapsed;
+        OverrideButton.Visibility = !previewOnly && r.IsDenied && !r.Admitted && r.Result is ScanResult.Revoked or ScanResult.Replay ? Visibility.Visible : Visibility.Collapsed;
         DenyButton.Visibility = previewOnly ? Visibility.Visible : Visibility.Collapsed;
         if (!previewOnly)
         {
@@ -477,9 +477,9 @@ public sealed partial class GateScanPage : Page
     static string Describe(ScanResult r) => r switch
     {
         ScanResult.Revoked => "REVOKED BADGE",
-        ScanResult.ReplayedCode => "BADGE USED ELSEWHERE SECONDS AGO",
-        ScanResult.NotFromThisSystem => "NOT A BADGE WE ISSUED",
-        ScanResult.UnknownAttendee => "UNKNOWN BADGE",
+        ScanResult.Replay => "BADGE USED ELSEWHERE SECONDS AGO",
+        ScanResult.InvalidSignature => "NOT A BADGE WE ISSUED",
+        ScanResult.UnknownBadge => "UNKNOWN BADGE",
         ScanResult.WrongEvent => "WRONG EVENT",
         _ => r.ToString().ToUpperInvariant(),
     };
@@ -487,9 +487,9 @@ public sealed partial class GateScanPage : Page
     static string Detail(ScanResult r) => r switch
     {
         ScanResult.Revoked => "This badge was replaced. Ask for the new badge or send to the desk.",
-        ScanResult.ReplayedCode => "The same badge was scanned on another device within 10 seconds. Possible copy.",
-        ScanResult.NotFromThisSystem => "This code was not issued by this system, or it was misread. Scan again; if it repeats, send the person to the desk.",
-        ScanResult.UnknownAttendee => "Not in this device's attendee list yet (a very new attendee, or sync is behind). The server checks it when it syncs.",
+        ScanResult.Replay => "The same badge was scanned on another device within 10 seconds. Possible copy.",
+        ScanResult.InvalidSignature => "This code was not issued by this system, or it was misread. Scan again; if it repeats, send the person to the desk.",
+        ScanResult.UnknownBadge => "Not in this device's attendee list yet (a very new attendee, or sync is behind). The server checks it when it syncs.",
         _ => "",
     };
 

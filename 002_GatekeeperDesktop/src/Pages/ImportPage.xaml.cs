@@ -79,7 +79,7 @@ public sealed partial class ImportPage : Page
 
         // Commit needs the batch still in Preview and at least one OK or warning row; warning rows
         // count as importable, so both appear in the button label.
-        CommitButton.IsEnabled = _batch.Status == ImportStatus.Preview && _batch.OkCount + _batch.WarningCount > 0;
+        CommitButton.IsEnabled = _batch.Status == ImportStatus.Validated && _batch.OkCount + _batch.WarningCount > 0;
         CommitButton.Content = $"Import {_batch.OkCount + _batch.WarningCount} rows";
         ErrorsButton.IsEnabled = _batch.ErrorCount + _batch.WarningCount > 0;
     }
@@ -89,12 +89,13 @@ public sealed partial class ImportPage : Page
         if (_batch is null || AppState.CurrentEvent is null) return;
         try
         {
-            // A blank Field leaves that column unmapped, because its entry is left out of the
-            // request. Two entries with the same Column make ToDictionary throw, and the catch
-            // shows that in Status.
+            // The request maps each logical column (Field) to its header (Column). A blank Field
+            // leaves that column unmapped, because its entry is left out of the request. Two
+            // columns given the same Field make ToDictionary throw, and the catch shows that in
+            // Status.
             var map = ((List<ColumnMapping>)Mapping.ItemsSource!)
                 .Where(m => m.Field is string f && f != "")
-                .ToDictionary(m => m.Column, m => (string)m.Field);
+                .ToDictionary(m => (string)m.Field!, m => m.Column);
             _batch = await AppState.Api.RemapImportAsync(AppState.CurrentEvent.Id, _batch.Id, new ImportMappingRequest(map));
             await RefreshAsync();
         }
@@ -150,8 +151,9 @@ public sealed partial class ImportPage : Page
 
     private ColumnMapping ToMapping(string c)
     {
-        // Called only after _batch is assigned in Choose_Click. Columns with no server mapping
-        // show an empty field.
-        return new ColumnMapping { Column = c, Field = _batch!.ColumnMap.GetValueOrDefault(c, "") };
+        // Called only after _batch is assigned in Choose_Click. ColumnMap is keyed by logical
+        // column, so the field is the key whose header is c; columns with no server mapping show
+        // an empty field.
+        return new ColumnMapping { Column = c, Field = _batch!.ColumnMap.FirstOrDefault(kv => kv.Value == c).Key ?? "" };
     }
 }

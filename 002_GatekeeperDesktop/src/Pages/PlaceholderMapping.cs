@@ -1,4 +1,4 @@
-namespace Gatekeeper.Desktop.Pages;
+namespace Gatekeeper.Desktop;
 
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,7 @@ using System.Linq;
         public const string NotUsed = "— not used —";
         public string Placeholder { get; init; } = "";
         public object? Source { get; set; }
-        public List<string> Sources { get; } = new();
+        public List<string> Sources { get; } = [NotUsed, .. Gatekeeper.Domain.BadgeFields.All];
 
         /// <summary>Resolve a placeholder to a badge field.</summary>
         public static string AutoSource(string placeholder, System.Collections.Generic.IReadOnlyDictionary<string, string> explicitMap)

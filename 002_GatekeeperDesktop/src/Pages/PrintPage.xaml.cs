@@ -70,7 +70,7 @@ public sealed partial class PrintPage : Page
         Show(job);
         // Polling runs only for jobs still in flight. Picking a settled job stops any poll left
         // over from the job shown before.
-        if (job.Status is PrintJobStatus.Pending or PrintJobStatus.Rendering) _poll.Start();
+        if (job.Status is PrintJobStatus.Queued or PrintJobStatus.Rendering) _poll.Start();
         else _poll.Stop();
         await Task.CompletedTask;
     }
@@ -86,7 +86,7 @@ public sealed partial class PrintPage : Page
             Show(_job);
             // Once the job leaves Pending or Rendering, polling stops and the list is reloaded so
             // it shows the settled status.
-            if (_job.Status is not (PrintJobStatus.Pending or PrintJobStatus.Rendering))
+            if (_job.Status is not (PrintJobStatus.Queued or PrintJobStatus.Rendering))
             {
                 _poll.Stop();
                 await LoadJobsAsync();
@@ -103,8 +103,8 @@ public sealed partial class PrintPage : Page
         Progress.Value = j.Total == 0 ? 0 : (double)(j.Rendered + j.Failed) / j.Total;
         JobSummary.Text = $"{j.Rendered} of {j.Total} rendered · {j.Failed} failed" + (j.Error is null ? "" : " · " + j.Error);
         Items.ItemsSource = j.Items;
-        RetryButton.IsEnabled = j.Failed > 0 && j.Status is PrintJobStatus.Failed or PrintJobStatus.Completed;
-        CancelButton.IsEnabled = j.Status is PrintJobStatus.Pending or PrintJobStatus.Rendering or PrintJobStatus.Completed;
+        RetryButton.IsEnabled = j.Failed > 0 && j.Status is PrintJobStatus.Failed or PrintJobStatus.Ready;
+        CancelButton.IsEnabled = j.Status is PrintJobStatus.Queued or PrintJobStatus.Rendering or PrintJobStatus.Ready;
         PrintButton.IsEnabled = SaveButton.IsEnabled = j.PdfReady;
     }
 

@@ -97,7 +97,7 @@ public sealed partial class SignInPage : Page
             }
 
             var user = session.User;
-            if (user.Role is StaffRole.Owner or StaffRole.Admin)
+            if (user.Role is StaffRole.Admin)
             {
                 if (App.MainWindow is MainWindow admin) { admin.ShowShell("events"); }
                 return;
