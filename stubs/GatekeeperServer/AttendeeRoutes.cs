@@ -37,13 +37,13 @@ public static class AttendeeRoutes
             {
                 using var ms = new MemoryStream();
                 ms.SaveAs(rows, excelType: ExcelType.XLSX);
-                return File(ms.ToArray(), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "attendees.xlsx");
+                return Results.File(ms.ToArray(), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "attendees.xlsx");
             }
             if (format != "csv") return Results.NotFound();
             var csv = new StringBuilder();
             if (rows.Count > 0) csv.AppendLine(CsvLine(rows[0].Keys));
             foreach (var row in rows) csv.AppendLine(CsvLine(row.Values));
-            return File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "attendees.csv");
+            return Results.File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "attendees.csv");
         });
 
         ev.MapGet("/attendees/{id:guid}", (Guid eventId, Guid id) =>
@@ -234,7 +234,7 @@ public static class AttendeeRoutes
             foreach (var x in db.Scans.Where(x => x.EventId == eventId).OrderBy(x => x.ScannedAtDevice).Select(db.ToDto))
                 csv.AppendLine(CsvLine([x.ScannedAt.ToString("O"), x.Direction, x.Result, x.Admitted, x.IsOverride, x.AttendeeName,
                     x.CountryCode, x.BadgeVersion, x.StaffUsername, x.DeviceName, x.GateName, x.Note]));
-            return File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "scans.csv");
+            return Results.File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "scans.csv");
         });
 
         ev.MapGet("/attendance", (Guid eventId, HttpContext ctx) =>

@@ -45,7 +45,7 @@ public static class BadgeRoutes
             var a = attendeeId is { } aid ? db.Attendee(eventId, aid)
                 : db.Attendees.Where(x => x.EventId == eventId && x.DeletedAt is null).MinBy(x => x.CreatedAt);
             if (a is null) return attendeeId is null ? Conflict("Add an attendee to preview a badge") : Results.NotFound();
-            return File(BadgeDesign.Pdf([Lines(db, a, type)]), "application/pdf", "preview.pdf");
+            return Results.File(BadgeDesign.Pdf([Lines(db, a, type)]), "application/pdf", "preview.pdf");
         });
 
         ev.MapPost("/attendees/{id:guid}/badge/render", (Guid eventId, Guid id, Guid? badgeTypeId) =>
@@ -53,7 +53,7 @@ public static class BadgeRoutes
             if (db.Attendee(eventId, id) is not { } a) return Results.NotFound();
             var type = badgeTypeId is { } tid ? db.BadgeTypes.FirstOrDefault(t => t.EventId == eventId && t.Id == tid) : TypeFor(db, a);
             if (type is null) return Conflict("No badge type applies to this attendee");
-            return File(BadgeDesign.Pdf([Lines(db, a, type)]), "application/pdf", "badge.pdf");
+            return Results.File(BadgeDesign.Pdf([Lines(db, a, type)]), "application/pdf", "badge.pdf");
         });
 
         ev.MapGet("/print-jobs", (Guid eventId) => Results.Ok(db.PrintJobs.Where(j => j.EventId == eventId)
@@ -88,7 +88,7 @@ public static class BadgeRoutes
 
         ev.MapGet("/print-jobs/{id:guid}/pdf", (Guid eventId, Guid id) =>
             Job(db, eventId, id) is { } job && db.PrintJobPdfs.TryGetValue(job.Id, out var pdf)
-                ? File(pdf, "application/pdf", job.Name + ".pdf") : Results.NotFound());
+                ? Results.File(pdf, "application/pdf", job.Name + ".pdf") : Results.NotFound());
 
         ev.MapPost("/print-jobs/{id:guid}/retry", (Guid eventId, Guid id, HttpContext ctx) =>
         {

@@ -140,8 +140,6 @@ public static class Http
     public static readonly IResult Forbidden = Results.StatusCode(403);
     public static Session Caller(this HttpContext ctx) => (Session)ctx.Items[nameof(Session)]!;
 
-    public static IResult File(byte[] bytes, string type, string name) => Results.File(bytes, type, name);
-
     /// <summary>One CSV line, quoting fields that need it.</summary>
     public static string CsvLine(IEnumerable<object?> values) => string.Join(',', values.Select(v =>
     {

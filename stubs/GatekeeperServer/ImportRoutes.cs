@@ -127,7 +127,7 @@ public static class ImportRoutes
             for (int i = 0; i < batch.Rows.Count; i++)
                 if (batch.Checks[i].Status != ImportRowStatus.Ok)
                     csv.AppendLine(CsvLine([i + 2, batch.Checks[i].Status, string.Join("; ", batch.Checks[i].Messages), .. batch.Rows[i].Values]));
-            return File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "import-errors.csv");
+            return Results.File(Encoding.UTF8.GetBytes(csv.ToString()), "text/csv", "import-errors.csv");
         });
     }
 
