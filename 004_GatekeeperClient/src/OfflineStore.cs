@@ -52,8 +52,6 @@ public sealed class OfflineStore : IDisposable
             CREATE TABLE IF NOT EXISTS outbox (id TEXT PRIMARY KEY, seq INTEGER NOT NULL, json TEXT NOT NULL);
             CREATE TABLE IF NOT EXISTS recent_scans (attendee_id TEXT PRIMARY KEY, at TEXT NOT NULL, device_id TEXT NOT NULL);
             """);
-        // Opening counts as use, which restarts the purge clock.
-        Touch();
     }
 
     private void Exec(string sql)

@@ -109,6 +109,7 @@ public static class BadgeRoutes
             if (Job(db, eventId, id) is not { } job) return Results.NotFound();
             job.Status = PrintJobStatus.Cancelled;
             job.CompletedAt ??= DateTimeOffset.UtcNow;
+            db.PrintJobPdfs.Remove(job.Id); // a cancelled job is no longer printable
             return Results.NoContent();
         });
 
@@ -120,7 +121,9 @@ public static class BadgeRoutes
             if (!db.PrintJobPdfs.ContainsKey(job.Id)) return Conflict("The job has no PDF to print yet");
             job.Status = PrintJobStatus.Printed;
             job.PrintedAt = DateTimeOffset.UtcNow;
-            foreach (var item in job.Items.Where(i => i.Status == PrintItemStatus.Rendered && i.Attendee!.BadgeStatus == BadgeStatus.NotPrinted))
+            // An item rendered before a re-issue printed the old badge, not the attendee's current one.
+            foreach (var item in job.Items.Where(i => i.Status == PrintItemStatus.Rendered && i.BadgeVersion == i.Attendee!.BadgeVersion
+                && i.Attendee.BadgeStatus == BadgeStatus.NotPrinted))
                 AttendeeRoutes.MarkPrinted(db, item.Attendee!, s.User.Id);
             return Results.NoContent();
         });

@@ -222,9 +222,16 @@ public class OfflineStoreTests
     public void Stale_after_seven_days_unused()
     {
         using var s = Stores.Open();
+        s.Store.Touch();
         var used = s.Store.LastUsedAt!.Value;
         Assert.False(s.Store.IsStale(used.AddDays(7)));
         Assert.True(s.Store.IsStale(used.AddDays(7).AddSeconds(1)));
+
+        // As AppState goes: the store is opened again, then asked, so opening must not count as use.
+        s.Store.SetMeta("last_used", DateTimeOffset.UtcNow.AddDays(-8).ToString("O"));
+        Assert.True(s.Reopen().IsStale(DateTimeOffset.UtcNow));
+        s.Store.SetMeta("last_used", DateTimeOffset.UtcNow.AddHours(-1).ToString("O"));
+        Assert.False(s.Reopen().IsStale(DateTimeOffset.UtcNow));
     }
 }
 
