@@ -211,7 +211,7 @@ public static class Fmt
 	{
 		// The strings returned here are keys of ToneOf: “Active” is good, “Warning” pending and
 		// “Disabled” bad, so renaming one changes the pill colour.
-		if (admitted && !result.IsWarning()) return isOverride ? "Warning" : "Active";
+		if (admitted) return isOverride || result.IsWarning() ? "Warning" : "Active";
 		return "Disabled";
 	}
 

@@ -1,3 +1,4 @@
+using Gatekeeper.Client;
 using Gatekeeper.Contracts;
 using Gatekeeper.Domain;
 using Microsoft.UI.Xaml;
@@ -12,6 +13,7 @@ public sealed partial class AttendeesPage : Page
 {
     private const int PageSize = 50;
     private int _page = 1;
+    private int _pages = 1;
 
     public AttendeesPage()
     {
@@ -60,6 +62,7 @@ public sealed partial class AttendeesPage : Page
             var start = result.Total == 0 ? 0 : (result.Page - 1) * result.PageSize + 1;
             var end = Math.Min(result.Page * result.PageSize, result.Total);
             PageInfo.Text = $"{start}–{end} of {result.Total:N0}";
+            _pages = Math.Max(1, (int)Math.Ceiling(result.Total / (double)PageSize));
         }
         catch (Exception ex) { Status.Text = Fmt.Error(ex); }
     }
@@ -83,7 +86,7 @@ public sealed partial class AttendeesPage : Page
         if (e.Key == Windows.System.VirtualKey.Enter) { _page = 1; await LoadAsync(); }
     }
     private async void Prev_Click(object sender, RoutedEventArgs e) { if (_page > 1) { _page--; await LoadAsync(); } }
-    private async void Next_Click(object sender, RoutedEventArgs e) { _page++; await LoadAsync(); }
+    private async void Next_Click(object sender, RoutedEventArgs e) { if (_page < _pages) { _page++; await LoadAsync(); } }
 
     private void New_Click(object sender, RoutedEventArgs e) => Frame.Navigate(typeof(AttendeeDetailPage), null);
     private void Import_Click(object sender, RoutedEventArgs e) => Frame.Navigate(typeof(ImportPage));
@@ -96,7 +99,7 @@ public sealed partial class AttendeesPage : Page
 
         var picker = new FileSavePicker
         {
-            SuggestedFileName = $"{AppState.CurrentEvent.Name} attendees {DateTime.Now:yyyy-MM-dd}"
+            SuggestedFileName = WindowsFileName.Sanitize($"{AppState.CurrentEvent.Name} attendees {DateTime.Now:yyyy-MM-dd}")
         };
         if (format == "xlsx") picker.FileTypeChoices.Add("Excel workbook", [".xlsx"]);
         else picker.FileTypeChoices.Add("CSV (comma separated)", [".csv"]);

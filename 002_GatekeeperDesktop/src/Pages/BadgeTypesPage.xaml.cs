@@ -1,3 +1,4 @@
+using Gatekeeper.Client;
 using Gatekeeper.Contracts;
 using Gatekeeper.Domain;
 using Microsoft.UI.Xaml;
@@ -146,7 +147,7 @@ public sealed partial class BadgeTypesPage : Page
         try
         {
             var pdf = await AppState.Api.PreviewBadgeTypeAsync(AppState.CurrentEvent.Id, _current.Id);
-            var picker = new FileSavePicker { SuggestedFileName = "preview-" + _current.Name };
+            var picker = new FileSavePicker { SuggestedFileName = WindowsFileName.Sanitize("preview-" + _current.Name) };
             picker.FileTypeChoices.Add("PDF", new List<string> { ".pdf" });
             // A picker in a desktop WinUI app needs the owner window handle before it is shown.
             WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));

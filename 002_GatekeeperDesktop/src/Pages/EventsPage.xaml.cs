@@ -80,22 +80,27 @@ public sealed partial class EventsPage : Page
     // refresh the printers/gates/roles lists for the selected event
     private async Task LoadSetupAsync()
     {
-        if (_selected is null) return;
+        if (_selected is not { } ev) return;
         try
         {
-            Roles.ItemsSource = await AppState.Api.GetRolesAsync(_selected.Id);
-            Gates.ItemsSource = await AppState.Api.GetGatesAsync(_selected.Id);
-            PrinterList.ItemsSource = await AppState.Api.GetPrintersAsync(_selected.Id);
+            // Fetched for the event selected when the load began; if another event is selected
+            // meanwhile, its own load fills the lists and this one stops.
+            var roles = await AppState.Api.GetRolesAsync(ev.Id);
+            var gates = await AppState.Api.GetGatesAsync(ev.Id);
+            var printers = await AppState.Api.GetPrintersAsync(ev.Id);
+            if (_selected?.Id != ev.Id) return;
+            Roles.ItemsSource = roles;
+            Gates.ItemsSource = gates;
+            PrinterList.ItemsSource = printers;
             // refresh the open-event cache too, so the shell's printer pill stays current
-            if (AppState.CurrentEvent?.Id == _selected.Id)
+            if (AppState.CurrentEvent?.Id == ev.Id)
                 await AppState.RefreshPrintersAsync();
-            if (AppState.CurrentEvent?.Id == _selected.Id)
+            if (AppState.CurrentEvent?.Id == ev.Id)
             {
-                // The casts assume the API returns List instances. The shared roles and gates are
-                // replaced only when the event being edited is the open one, so other events never
-                // overwrite them.
-                AppState.Roles = (List<RoleDto>)Roles.ItemsSource;
-                AppState.Gates = (List<GateDto>)Gates.ItemsSource;
+                // The shared roles and gates are replaced only when the event being edited is the
+                // open one, so other events never overwrite them.
+                AppState.Roles = roles;
+                AppState.Gates = gates;
             }
         }
         catch (Exception ex) { Status.Text = Fmt.Error(ex); }
@@ -373,8 +378,8 @@ public sealed partial class EventsPage : Page
         if (current is not null) wpn.Text = current.WindowsPrinterName;
         else if (installed.Count > 0) wpn.SelectedIndex = 0;
         var loc = new TextBox { Header = "Location (optional)", PlaceholderText = "e.g. Hall A, registration", Text = current?.Location ?? "" };
-        // For a new printer, default starts checked only when AppState.Printers is empty.
-        var def = new CheckBox { Content = "Default printer for this event", IsChecked = current?.IsDefault ?? AppState.Printers.Count == 0 };
+        // For a new printer, default starts checked only when the selected event has no printers.
+        var def = new CheckBox { Content = "Default printer for this event", IsChecked = current?.IsDefault ?? (PrinterList.ItemsSource as List<PrinterDto>)?.Count is null or 0 };
         var note = new TextBlock
         {
             Text = "Install the printer in Windows first (USB or network). The list shows printers installed on this computer.",

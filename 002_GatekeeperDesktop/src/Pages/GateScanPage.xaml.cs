@@ -380,9 +380,10 @@ public sealed partial class GateScanPage : Page
     void ShowIdentityPhoto(SyncAttendee? attendee)
     {
         // The photo key is null when the attendee has no photo path. A repeat scan of the same
-        // attendee reuses the cached bitmap instead of fetching it again.
+        // attendee reuses the cached bitmap instead of fetching it again; a photo that did not load
+        // is fetched again.
         Guid? photoId = attendee?.PhotoPath is null ? null : attendee.Id;
-        if (_photoAttendeeId == photoId)
+        if (_photoAttendeeId == photoId && _photoBitmap is not null)
         {
             Photo.Source = _photoBitmap;
             Photo.Visibility = _photoBitmap is null ? Visibility.Collapsed : Visibility.Visible;
@@ -421,6 +422,8 @@ public sealed partial class GateScanPage : Page
             {
                 writer.WriteBytes(bytes);
                 await writer.StoreAsync();
+                // Detached so disposing the writer leaves the stream open for the bitmap.
+                writer.DetachStream();
             }
             // The stream position is at the end after writing, so it is rewound before the bitmap
             // reads it.

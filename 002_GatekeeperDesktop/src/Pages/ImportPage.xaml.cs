@@ -105,7 +105,12 @@ public sealed partial class ImportPage : Page
     /// <summary>
     /// Toggling before any upload does nothing.
     /// </summary>
-    private async void ProblemsOnly_Toggled(object s, RoutedEventArgs e) { if (_batch is not null) await RefreshAsync(); }
+    private async void ProblemsOnly_Toggled(object s, RoutedEventArgs e)
+    {
+        if (_batch is null) return;
+        try { await RefreshAsync(); }
+        catch (Exception ex) { Status.Text = Fmt.Error(ex); }
+    }
 
     private async void Commit_Click(object s, RoutedEventArgs e)
     {
@@ -140,13 +145,17 @@ public sealed partial class ImportPage : Page
     private async void Errors_Click(object s, RoutedEventArgs e)
     {
         if (_batch is null || AppState.CurrentEvent is null) return;
-        var file = new WinSP.FileSavePicker { SuggestedFileName = "import-errors-" + _batch.FileName };
-        file.FileTypeChoices.Add("CSV", new List<string> { ".csv" });
-        WinRT.Interop.InitializeWithWindow.Initialize(file, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
-        var dest = await file.PickSaveFileAsync();
-        if (dest is null) return;
-        var bytes = await AppState.Api.GetImportErrorsCsvAsync(AppState.CurrentEvent.Id, _batch.Id);
-        await WinSD.FileIO.WriteBytesAsync(dest, bytes);
+        try
+        {
+            var file = new WinSP.FileSavePicker { SuggestedFileName = "import-errors-" + _batch.FileName };
+            file.FileTypeChoices.Add("CSV", new List<string> { ".csv" });
+            WinRT.Interop.InitializeWithWindow.Initialize(file, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+            var dest = await file.PickSaveFileAsync();
+            if (dest is null) return;
+            var bytes = await AppState.Api.GetImportErrorsCsvAsync(AppState.CurrentEvent.Id, _batch.Id);
+            await WinSD.FileIO.WriteBytesAsync(dest, bytes);
+        }
+        catch (Exception ex) { Status.Text = Fmt.Error(ex); }
     }
 
     private ColumnMapping ToMapping(string c)

@@ -1,3 +1,4 @@
+using Gatekeeper.Client;
 using Gatekeeper.Contracts;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -120,7 +121,7 @@ public sealed partial class ScanHistoryPage : Page
 
         var picker = new Windows.Storage.Pickers.FileSavePicker
         {
-            SuggestedFileName = $"{ev.Name} scans {DateTime.Now:yyyy-MM-dd}"
+            SuggestedFileName = WindowsFileName.Sanitize($"{ev.Name} scans {DateTime.Now:yyyy-MM-dd}")
         };
         picker.FileTypeChoices.Add("CSV (comma separated)", new List<string> { ".csv" });
         // The picker needs the main window handle in a desktop app or it fails to show.

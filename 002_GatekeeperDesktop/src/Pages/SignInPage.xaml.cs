@@ -26,7 +26,7 @@ public sealed partial class SignInPage : Page
 
     private void Password_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key == Windows.System.VirtualKey.Enter)
+        if (e.Key == Windows.System.VirtualKey.Enter && SignInButton.IsEnabled)
         {
             // Reuses the click handler so Enter behaves exactly like the button, including the
             // disable guard.
