@@ -1,13 +1,13 @@
 namespace Gatekeeper.Contracts;
 
 /// <summary>
-/// Attendance counts for the dashboard header (FR10).
+/// Attendance counts for the dashboard header.
 /// </summary>
 public record AttendanceCounts(int Matching, int Inside, int Out, int NotArrived);
 
 /// <summary>
 /// One row of the live roster: the attendee, their most recent scan, and when
-/// their badge was handed over, if it was (FR12).
+/// their badge was handed over, if it was.
 /// </summary>
 public record AttendanceRowDto(AttendeeDto Attendee, ScanLogDto LastScan, DateTimeOffset? HandedOverAt);
 

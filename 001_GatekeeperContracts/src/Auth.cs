@@ -1,4 +1,3 @@
-using System;
 using Gatekeeper.Domain;
 
 namespace Gatekeeper.Contracts;

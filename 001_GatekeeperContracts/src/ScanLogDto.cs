@@ -3,7 +3,7 @@ using Gatekeeper.Domain;
 namespace Gatekeeper.Contracts;
 
 /// <summary>
-/// One row of the scan log (FR14). Carries resolved attendee + staff names so the
+/// One row of the scan log. Carries resolved attendee + staff names so the
 /// activity feed renders without extra lookups, and <c>BadgeCode</c>
 /// so staff can correlate with the badge reports. <c>IsOverride</c> marks staff
 /// overrides; a scan that matched no attendee has a null <c>AttendeeId</c>.
