@@ -17,8 +17,6 @@ public enum AttendeeState { None, In, Out }
 /// <summary>
 /// Only In changes presence to In; ScanEvaluator treats any state other than In as absent for Out
 /// scans.
-/// </summary>
-/// <summary>
 /// Starts at 1, so a default value of 0 is not a valid direction.
 /// </summary>
 public enum ScanDirection { In = 1, Out = 2 }
@@ -29,8 +27,6 @@ public enum ScanResult
     /// <summary>
     /// Values 0–9 are admitted outcomes; IsDenied relies on every denial being numbered 10 or
     /// above, so new denials must be appended after Replay.
-    /// </summary>
-    /// <summary>
     /// Values below 10 are accepted scan results or warnings; values from 10 up are rejections.
     /// </summary>
     Ok,

@@ -45,13 +45,13 @@ public sealed record BadgeToken(Guid AttendeeId, int BadgeVersion, Guid EventId,
         var parts = text.Trim().Split('.');
         // The prefix is compared ignoring case, so a lowercased token still parses.
         if (parts.Length != 5 || !parts[0].Equals(Version, StringComparison.OrdinalIgnoreCase)) return false;
-        // Unwind base32-encoded attendee_id
+        // Decode base32-encoded attendee_id
         if (!Base32.TryDecode(parts[1], out var attendeeBytes) || attendeeBytes.Length != 16) return false;
-        // Unwind decimal badge_version
+        // Parse decimal badge_version
         if (!int.TryParse(parts[2], out var badgeVersion) || badgeVersion < 1) return false;
-        // Unwind base32-encoded event_id
+        // Decode base32-encoded event_id
         if (!Base32.TryDecode(parts[3], out var eventBytes) || eventBytes.Length != 16) return false;
-        // Unwind base32-encoded signature
+        // Decode base32-encoded signature
         if (!Base32.TryDecode(parts[4], out var signature) || signature.Length != 64) return false;
         token = new BadgeToken(new Guid(attendeeBytes), badgeVersion, new Guid(eventBytes), signature);
         return true;

@@ -38,7 +38,7 @@ public static class Base32
         // Upper-casing first is what makes decoding case-insensitive.
         foreach (var raw in text.ToUpperInvariant())
         {
-        int v = Alphabet.IndexOf(raw);
+            int v = Alphabet.IndexOf(raw);
             // Padding '=' and whitespace are not in the alphabet, so they fail the decode.
             if (v < 0) return false;
             buffer = (buffer << 5) | v;

@@ -1,3 +1,4 @@
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 
 namespace Gatekeeper.Domain.Security;
@@ -24,22 +25,21 @@ public static class DeviceIdentity
         // The tag prefixes every challenge, so these bytes can never equal the "V1" layout that
         // badges sign.
         var tag = "GK-DEVICE-CHALLENGE-V1"u8.ToArray();
-        var parts = deviceId.ToByteArray();
-        var n = nonce;
+        var id = deviceId.ToByteArray();
         // Nonce length is not fixed; the tag and the 16-byte device id come first, so the nonce
         // always starts at the same offset.
-        byte[] msg = new byte[tag.Length + parts.Length + n.Length];
+        byte[] msg = new byte[tag.Length + id.Length + nonce.Length];
         int p = 0;
         tag.CopyTo(msg, p); p += tag.Length;
-        parts.CopyTo(msg, p); p += parts.Length;
-        n.CopyTo(msg, p);
+        id.CopyTo(msg, p); p += id.Length;
+        nonce.CopyTo(msg, p);
         return msg;
     }
 
     public static byte[] SignChallenge(byte[] privateKey, Guid deviceId, byte[] nonce)
     {
         var signer = new Ed25519Signer();
-        signer.Init(true, new Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters(privateKey, 0));
+        signer.Init(true, new Ed25519PrivateKeyParameters(privateKey, 0));
         var msg = Message(deviceId, nonce);
         signer.BlockUpdate(msg, 0, msg.Length);
         return signer.GenerateSignature();
@@ -50,7 +50,7 @@ public static class DeviceIdentity
         try
         {
             var verifier = new Ed25519Signer();
-            verifier.Init(false, new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(publicKey, 0));
+            verifier.Init(false, new Ed25519PublicKeyParameters(publicKey, 0));
             var msg = Message(deviceId, nonce);
             verifier.BlockUpdate(msg, 0, msg.Length);
             return verifier.VerifySignature(signature);
