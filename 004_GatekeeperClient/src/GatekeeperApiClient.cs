@@ -78,7 +78,7 @@ public sealed class GatekeeperApiClient
         await EnsureAsync(res);
         // The result is used without a null check; a 2xx response whose body is JSON null would
         // reach Apply and fail there.
-        var login = await res.Content.ReadFromJsonAsync<LoginResponseV2>(Json, ct)!;
+        var login = (await res.Content.ReadFromJsonAsync<LoginResponseV2>(Json, ct))!;
         Apply(login);
         return login;
     }
@@ -105,7 +105,7 @@ public sealed class GatekeeperApiClient
         if (RefreshToken is null) throw new InvalidOperationException("No refresh token");
         var res = await _http.PostAsJsonAsync("/auth/refresh", new RefreshRequest(RefreshToken), Json, ct);
         await EnsureAsync(res);
-        var login = await res.Content.ReadFromJsonAsync<LoginResponseV2>(Json, ct)!;
+        var login = (await res.Content.ReadFromJsonAsync<LoginResponseV2>(Json, ct))!;
         Apply(login);
         return login;
     }

@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Text.Json;
 using Gatekeeper.Contracts;
 using Gatekeeper.Domain;
