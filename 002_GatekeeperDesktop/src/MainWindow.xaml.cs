@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
             .Where(i => i != UsersItem && i != EventsItem);
         foreach (var item in eventSections)
         {
-            // Auditors see only gate and scan history; every event section is hidden until an
+            // Gate staff see only gate and scan history; every event section is hidden until an
             // event is open.
             item.Visibility = hasEvent && (!gateOnly || item.Tag is "gate" or "history")
                 ? Visibility.Visible

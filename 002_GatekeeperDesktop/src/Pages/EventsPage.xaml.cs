@@ -50,7 +50,7 @@ public sealed partial class EventsPage : Page
         EventName.Text = "";
         StartsOn.Date = null;
         EndsOn.Date = null;
-        // Index 0 is the DualConfirm item in the dialog markup.
+        // Index 0 is the ConfirmIdentity item in the dialog markup.
         NewEventAdmissionMode.SelectedIndex = 0;
         DialogError.Text = "";
         await NewEventDialog.ShowAsync();
@@ -132,7 +132,7 @@ public sealed partial class EventsPage : Page
             await LoadAsync(created.Id);
             // The main window keeps its own event list, which has to be reloaded separately after
             // a create.
-            if (App.MainWindow is MainWindow mw) await mw.RefreshEventsAsync();
+            if (App.MainWindow is MainWindow window) await window.RefreshEventsAsync();
         }
         catch (Exception ex)
         {
@@ -368,18 +368,18 @@ public sealed partial class EventsPage : Page
         // The picker lists printers installed on this computer. The box is editable, so a name
         // that is not installed can still be typed.
         var installed = BadgePrinter.InstalledPrinters();
-        var wpn = new ComboBox
+        var windowsPrinter = new ComboBox
         {
             Header = "Windows printer", IsEditable = true, ItemsSource = installed,
             HorizontalAlignment = HorizontalAlignment.Left,
             PlaceholderText = installed.Count == 0 ? "Type the printer name as installed on the desk PC" : "Choose or type a printer name",
         };
         // An existing printer keeps its stored name even when it is not installed here.
-        if (current is not null) wpn.Text = current.WindowsPrinterName;
-        else if (installed.Count > 0) wpn.SelectedIndex = 0;
+        if (current is not null) windowsPrinter.Text = current.WindowsPrinterName;
+        else if (installed.Count > 0) windowsPrinter.SelectedIndex = 0;
         var loc = new TextBox { Header = "Location (optional)", PlaceholderText = "e.g. Hall A, registration", Text = current?.Location ?? "" };
         // For a new printer, default starts checked only when the selected event has no printers.
-        var def = new CheckBox { Content = "Default printer for this event", IsChecked = current?.IsDefault ?? (PrinterList.ItemsSource as List<PrinterDto>)?.Count is null or 0 };
+        var isDefault = new CheckBox { Content = "Default printer for this event", IsChecked = current?.IsDefault ?? (PrinterList.ItemsSource as List<PrinterDto>)?.Count is null or 0 };
         var note = new TextBlock
         {
             Text = "Install the printer in Windows first (USB or network). The list shows printers installed on this computer.",
@@ -390,15 +390,15 @@ public sealed partial class EventsPage : Page
         {
             Title = title, PrimaryButtonText = "Save", CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary, XamlRoot = XamlRoot,
-            Content = new StackPanel { Spacing = 12, Width = 380, Children = { name, wpn, loc, def, note } },
+            Content = new StackPanel { Spacing = 12, Width = 380, Children = { name, windowsPrinter, loc, isDefault, note } },
         };
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return null;
         // A picked item takes precedence over typed text. If neither is set, an empty name is
         // sent.
-        var pn = ((wpn.SelectedItem as string) ?? wpn.Text)?.Trim() ?? "";
+        var windowsPrinterName = ((windowsPrinter.SelectedItem as string) ?? windowsPrinter.Text)?.Trim() ?? "";
         // The location is sent trimmed and may be empty. Gates, by contrast, send null for a blank
         // location.
-        return new PrinterRequest(name.Text.Trim(), pn, loc.Text.Trim(), def.IsChecked == true);
+        return new PrinterRequest(name.Text.Trim(), windowsPrinterName, loc.Text.Trim(), isDefault.IsChecked == true);
     }
 
     private async void AddPrinter_Click(object sender, RoutedEventArgs e)

@@ -49,8 +49,8 @@ public sealed partial class GateScanPage : Page
         // Setting SelectedItem or SelectedIndex below raises Gate_SelectionChanged, which sets the
         // title, direction and mode text.
         Gate.ItemsSource = AppState.Gates;
-        // One scanner per gate (the design's gate-assets model, in miniature): a scanner
-        // account is assigned to a gate and its direction is fixed there, and only there.
+        // One scanner per gate: a scanner account is assigned to a gate and its direction is
+        // fixed there, and only there.
         // Anyone else at a shared machine may still switch the screen between gates.
         if (AppState.MyGate is { } mine)
         {
@@ -332,13 +332,13 @@ public sealed partial class GateScanPage : Page
         // This is true only for InvalidSignature or UnknownBadge whose raw text neither starts
         // with "V1." nor passes BadgeCode.LooksLikeCode. For example, a product barcode read by
         // mistake is shown as INVALID instead of as an unknown attendee.
-        var oldOrUnknownBadge = r.Result is
+        var notABadge = r.Result is
             ScanResult.InvalidSignature or ScanResult.UnknownBadge
             && _lastPayload is { } raw
             && !(raw.StartsWith("V1.", StringComparison.Ordinal) || Gatekeeper.Domain.Security.BadgeCode.LooksLikeCode(raw));
         // The order of checks matters. Not-a-badge wins first, then preview, then a staff denial
         // of an admittable badge, then the result-specific text.
-        var (state, title, colour) = oldOrUnknownBadge ? ("INVALID", "NOT A GATEKEEPER BADGE", "ErrorBrush")
+        var (state, title, colour) = notABadge ? ("INVALID", "NOT A GATEKEEPER BADGE", "ErrorBrush")
             : previewOnly ? (direction == ScanDirection.In ? "IN" : "OUT", "CHECK PHOTO AND IDENTITY", "WarningBrush")
             : !r.Admitted && r.Admittable ? ("DENIED", "DENIED BY GATE STAFF", "ErrorBrush")
             : r.Result switch
@@ -352,11 +352,11 @@ public sealed partial class GateScanPage : Page
         ResultState.Text = state;
         ResultTitle.Text = title;
         ResultDetail.Text = $"{DateTime.Now:HH:mm:ss} · {(direction == ScanDirection.In ? "ENTRY" : "EXIT")} gate · recorded by {AppState.Api.CurrentUser?.Username}"
-            + (oldOrUnknownBadge ? " · The scanner read “" + Shorten(_lastPayload) + "”, which is not a badge from this system (it looks like a product or other barcode). Scan the QR code on the attendee's badge."
+            + (notABadge ? " · The scanner read “" + Shorten(_lastPayload) + "”, which is not a badge from this system (it looks like a product or other barcode). Scan the QR code on the attendee's badge."
                : r.Result == ScanResult.DuplicateIn ? " · This attendee was already inside before the scan."
                : r.Result == ScanResult.OutWithoutIn ? " · This attendee was already outside before the scan."
                : r.IsDenied && !r.Admitted ? " · " + Detail(r.Result) : "");
-        if (oldOrUnknownBadge) AttendeeName.Text = "Not a badge";
+        if (notABadge) AttendeeName.Text = "Not a badge";
         var brush = colour switch { "SuccessBrush" => StageGreen, "InfoBrush" => StageBlue, "WarningBrush" => StageAmber, _ => StageRed };
         // A preview passes no hold time, so it stays until Admit or Deny. Recorded results clear
         // after ResultHold.
@@ -368,8 +368,7 @@ public sealed partial class GateScanPage : Page
         DenyButton.Visibility = previewOnly ? Visibility.Visible : Visibility.Collapsed;
         if (!previewOnly)
         {
-            var followUpBrush = colour switch { "SuccessBrush" => StageGreen, "InfoBrush" => StageBlue, "WarningBrush" => StageAmber, _ => StageRed };
-            RememberLastScan(state, AttendeeName.Text, followUpBrush);
+            RememberLastScan(state, AttendeeName.Text, brush);
             // The sound plays only for recorded results. Warnings and non-admissions use the
             // GoBack sound.
             ElementSoundPlayer.Play(r.Result.IsWarning() || !r.Admitted ? ElementSoundKind.GoBack : ElementSoundKind.Invoke);
@@ -386,8 +385,8 @@ public sealed partial class GateScanPage : Page
         if (_photoAttendeeId == photoId && _photoBitmap is not null)
         {
             Photo.Source = _photoBitmap;
-            Photo.Visibility = _photoBitmap is null ? Visibility.Collapsed : Visibility.Visible;
-            Initials.Visibility = _photoBitmap is null ? Visibility.Visible : Visibility.Collapsed;
+            Photo.Visibility = Visibility.Visible;
+            Initials.Visibility = Visibility.Collapsed;
             return;
         }
         _photoAttendeeId = photoId;
@@ -456,10 +455,10 @@ public sealed partial class GateScanPage : Page
     {
         // Enter admits only when the page itself has focus. An Enter typed in the manual entry box
         // or on another control does not admit.
-        var focusIsOnEntry = Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(XamlRoot) == this;
+        var stageHasFocus = Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(XamlRoot) == this;
         if (!GateScanKeyboard.ShouldAdmitOnEnter(
             _lastPayload is not null, AdmitButton.Visibility == Visibility.Visible,
-            AdmitButton.IsEnabled, focusIsOnEntry)) return;
+            AdmitButton.IsEnabled, stageHasFocus)) return;
         AdmitPending();
         args.Handled = true;
     }

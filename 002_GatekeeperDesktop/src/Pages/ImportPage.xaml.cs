@@ -3,8 +3,8 @@ using Gatekeeper.Domain.Entities;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using WinSD = Windows.Storage;
-using WinSP = Windows.Storage.Pickers;
+using Windows.Storage;
+using Windows.Storage.Pickers;
 
 namespace Gatekeeper.Desktop.Pages;
 
@@ -22,9 +22,9 @@ public sealed partial class ImportPage : Page
         try
         {
             // Bundled xlsx sample (copied to output by the csproj).
-            var file = await WinSD.StorageFile.GetFileFromPathAsync(
+            var file = await StorageFile.GetFileFromPathAsync(
                 Path.Combine(AppContext.BaseDirectory, "Assets", "attendee-import-sample.xlsx"));
-            var picker = new WinSP.FileSavePicker { SuggestedFileName = "Attendees import sample" };
+            var picker = new FileSavePicker { SuggestedFileName = "Attendees import sample" };
             picker.FileTypeChoices.Add("Excel workbook", new List<string> { ".xlsx" });
             WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
             var dest = await picker.PickSaveFileAsync();
@@ -40,7 +40,7 @@ public sealed partial class ImportPage : Page
     private async void Choose_Click(object s, RoutedEventArgs e)
     {
         if (AppState.CurrentEvent is null) return;
-        var picker = new WinSP.FileOpenPicker();
+        var picker = new FileOpenPicker();
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
         picker.FileTypeFilter.Add(".csv"); picker.FileTypeFilter.Add(".xlsx"); picker.FileTypeFilter.Add(".xls");
         var file = await picker.PickSingleFileAsync();
@@ -77,7 +77,7 @@ public sealed partial class ImportPage : Page
         var rows = ProblemsOnly.IsOn ? page.Items.Where(r => r.Status != ImportRowStatus.Ok) : page.Items;
         Rows.ItemsSource = rows.Select(r => new ImportRowDisplay(r.RowNumber, Fmt.Enum(r.Status), Fmt.Cells(r.Cells), Fmt.Join(r.Messages))).ToList();
 
-        // Commit needs the batch still in Preview and at least one OK or warning row; warning rows
+        // Commit needs the batch still Validated and at least one OK or warning row; warning rows
         // count as importable, so both appear in the button label.
         CommitButton.IsEnabled = _batch.Status == ImportStatus.Validated && _batch.OkCount + _batch.WarningCount > 0;
         CommitButton.Content = $"Import {_batch.OkCount + _batch.WarningCount} rows";
@@ -147,13 +147,13 @@ public sealed partial class ImportPage : Page
         if (_batch is null || AppState.CurrentEvent is null) return;
         try
         {
-            var file = new WinSP.FileSavePicker { SuggestedFileName = "import-errors-" + _batch.FileName };
-            file.FileTypeChoices.Add("CSV", new List<string> { ".csv" });
-            WinRT.Interop.InitializeWithWindow.Initialize(file, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
-            var dest = await file.PickSaveFileAsync();
+            var picker = new FileSavePicker { SuggestedFileName = "import-errors-" + _batch.FileName };
+            picker.FileTypeChoices.Add("CSV", new List<string> { ".csv" });
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindow));
+            var dest = await picker.PickSaveFileAsync();
             if (dest is null) return;
             var bytes = await AppState.Api.GetImportErrorsCsvAsync(AppState.CurrentEvent.Id, _batch.Id);
-            await WinSD.FileIO.WriteBytesAsync(dest, bytes);
+            await FileIO.WriteBytesAsync(dest, bytes);
         }
         catch (Exception ex) { Status.Text = Fmt.Error(ex); }
     }

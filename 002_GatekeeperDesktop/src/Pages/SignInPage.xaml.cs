@@ -99,7 +99,7 @@ public sealed partial class SignInPage : Page
             var user = session.User;
             if (user.Role is StaffRole.Admin)
             {
-                if (App.MainWindow is MainWindow admin) { admin.ShowShell("events"); }
+                if (App.MainWindow is MainWindow window) { window.ShowShell("events"); }
                 return;
             }
 
@@ -117,7 +117,7 @@ public sealed partial class SignInPage : Page
                 // The first assigned event is picked automatically. Managers do not get the event
                 // chooser.
                 await AppState.SelectEventAsync(managed[0]);
-                if (App.MainWindow is MainWindow em) { em.ShowShell("gate"); }
+                if (App.MainWindow is MainWindow window) { window.ShowShell("gate"); }
                 return;
             }
 
@@ -176,14 +176,14 @@ public sealed partial class SignInPage : Page
         Status.Text = "";
         try
         {
-            // The key pair is created locally and only the id is sent. The private part is kept
-            // here for later device-signed logins.
-            var (id, priv) = DeviceIdentity.Generate();
-            var response = await AppState.Api.EnrolDeviceAsync(EnrolCode.Text.Trim(), id, AppState.AppVersion);
+            // The key pair is created locally and only the public key is sent. The private key is
+            // kept here for later device-signed logins.
+            var (publicKey, privateKey) = DeviceIdentity.Generate();
+            var response = await AppState.Api.EnrolDeviceAsync(EnrolCode.Text.Trim(), publicKey, AppState.AppVersion);
             // Persist before updating AppState. The next app start then finds the device even if
             // this page is left straight away.
-            SecureStore.SaveDevice(response.DeviceId, priv);
-            AppState.Device = (response.DeviceId, priv);
+            SecureStore.SaveDevice(response.DeviceId, privateKey);
+            AppState.Device = (response.DeviceId, privateKey);
             EnrolPanel.Visibility = Visibility.Collapsed;
             DeviceInfo.Text = $"Device {response.DeviceName} · enrolled just now";
         }

@@ -14,10 +14,10 @@ public sealed partial class UsersPage : Page
 
     UserDto? _target;
     List<EventDto> _events = [];
-    List<PrinterChoice> _printers = [];
-    List<PrinterChoice> _gates = [];
+    List<AssignmentChoice> _printers = [];
+    List<AssignmentChoice> _gates = [];
 
-    public sealed record PrinterChoice(Guid Id, string Label);
+    public sealed record AssignmentChoice(Guid Id, string Label);
 
     public UsersPage()
     {
@@ -51,9 +51,9 @@ public sealed partial class UsersPage : Page
             foreach (var ev in _events)
             {
                 foreach (var p in await AppState.Api.GetPrintersAsync(ev.Id))
-                    _printers.Add(new PrinterChoice(p.Id, $"{ev.Name} · {p.Name}{(p.IsDefault ? " (default)" : "")}"));
+                    _printers.Add(new AssignmentChoice(p.Id, $"{ev.Name} · {p.Name}{(p.IsDefault ? " (default)" : "")}"));
                 foreach (var g in await AppState.Api.GetGatesAsync(ev.Id))
-                    _gates.Add(new PrinterChoice(g.Id, $"{ev.Name} · {g.Name}"));
+                    _gates.Add(new AssignmentChoice(g.Id, $"{ev.Name} · {g.Name}"));
             }
             var users = await AppState.Api.GetUsersAsync();
             List.ItemsSource = users;
@@ -88,8 +88,8 @@ public sealed partial class UsersPage : Page
             list.SelectedItems.Add(p);
     }
 
-    static List<Guid> SelectedPrinters(ListView list) =>
-        [.. list.SelectedItems.OfType<PrinterChoice>().Select(pr => pr.Id)];
+    static List<Guid> SelectedChoices(ListView list) =>
+        [.. list.SelectedItems.OfType<AssignmentChoice>().Select(choice => choice.Id)];
 
     void FillGates(ListView list, IEnumerable<Guid>? selected)
     {
@@ -105,7 +105,7 @@ public sealed partial class UsersPage : Page
         // Both dialogs' role boxes route here; the sender identifies which dialog's panels to
         // toggle. Callers also invoke it directly with a null event args, so only the sender is
         // read.
-        var creating = sender == (object)RoleBox; // the two boxes share this handler
+        var creating = sender == RoleBox; // the two boxes share this handler
         var eventsPanel = creating ? NewEventsPanel : EditEventsPanel;
         var printersPanel = creating ? NewPrintersPanel : EditPrintersPanel;
         // Panels can still be null while XAML is loading, because SelectionChanged may fire before
@@ -207,8 +207,8 @@ public sealed partial class UsersPage : Page
         {
             var updated = await AppState.Api.UpdateUserAsync(_target.Id,
                 new UpdateUserRequest(EditNameBox.Text.Trim(), role, status, null,
-                    SelectedEvents(EditEventsList), SelectedPrinters(EditPrintersList),
-                    EditMfa.IsOn, SelectedPrinters(EditGatesList)));
+                    SelectedEvents(EditEventsList), SelectedChoices(EditPrintersList),
+                    EditMfa.IsOn, SelectedChoices(EditGatesList)));
             ShowSuccess($"Saved {updated.Username}",
                 $"{Fmt.RoleName(updated.Role)} · {(updated.Status == UserStatus.Active ? "active" : "disabled")} · authenticator {(updated.MfaRequired ? "on" : "off")} · {Fmt.UserEvents(updated.Role, updated.AssignedEventIds)}");
             // Reloading after a save refreshes the list and the cached events, printers and gates
@@ -303,8 +303,8 @@ public sealed partial class UsersPage : Page
         {
             var user = await AppState.Api.CreateUserAsync(new CreateUserRequest(
                 UsernameBox.Text.Trim(), NameBox.Text.Trim(), PasswordInput.Password, role, null,
-                SelectedEvents(NewEventsList), SelectedPrinters(NewPrintersList),
-                NewMfa.IsOn, SelectedPrinters(NewGatesList)));
+                SelectedEvents(NewEventsList), SelectedChoices(NewPrintersList),
+                NewMfa.IsOn, SelectedChoices(NewGatesList)));
             ShowSuccess($"Created {user.Username} ({Fmt.RoleName(user.Role)})",
                 $"Events: {Fmt.UserEvents(user.Role, user.AssignedEventIds)}. Share the temporary password with them securely.");
             await LoadAsync();

@@ -1,14 +1,3 @@
-using Gatekeeper.Client;
-using Gatekeeper.Contracts;
-using Gatekeeper.Domain;
-using Microsoft.UI.Xaml;
-using Microsoft.Win32;
-using QRCoder;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using Button = Microsoft.UI.Xaml.Controls.Button;
-
 namespace Gatekeeper.Desktop.Pages;
 
 /// <summary>
