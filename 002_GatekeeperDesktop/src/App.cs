@@ -7,14 +7,14 @@ namespace Gatekeeper.Desktop
         /// </summary>
         public static Microsoft.UI.Xaml.Window? MainWindow { get; private set; }
 
-        /// Initializes the singleton application object.
+        /// <summary>Initializes the singleton application object.</summary>
         public App()
         {
             this.InitializeComponent();
         }
 
-        /// Invoked when the application is launched.
-        /// Details about the launch request and process.
+        /// <summary>Invoked when the application is launched.</summary>
+        /// <param name="args">Details about the launch request and process.</param>
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
         {
             // Kept in a static so other code can reach the window.

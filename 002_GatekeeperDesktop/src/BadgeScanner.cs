@@ -253,7 +253,7 @@ public static class BadgeScanner
         try
         {
             var xr = _root?.XamlRoot;
-            return xr is not null && VisualTreeHelper.GetOpenPopupsForXamlRoot(xr).Any(p => (p.Child as ContentDialog)is ContentDialog);
+            return xr is not null && VisualTreeHelper.GetOpenPopupsForXamlRoot(xr).Any(p => p.Child is ContentDialog);
         }
         catch { return false; }
     }

@@ -2,14 +2,14 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Gatekeeper.Contracts;
-using Gatekeeper.Desktop;
+using Gatekeeper.Domain;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using WinRT.Interop;
 
 namespace Gatekeeper.Desktop.Pages;
 
-public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
+public sealed partial class AttendeeDetailPage : Page
 {
     AttendeeDto? _attendee;
     byte[]? _qrPng;
@@ -22,12 +22,12 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
 
         // Staff in this role only view the attendee: editing, the photo
         // and the badge actions stay hidden.
-        if (AppState.Api.CurrentUser?.Role == Gatekeeper.Domain.StaffRole.GateStaff)
+        if (AppState.Api.CurrentUser?.Role == StaffRole.GateStaff)
         {
-            EditDetails.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            PhotoButton.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            PrintActions.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-            BadgeActions.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            EditDetails.Visibility = Visibility.Collapsed;
+            PhotoButton.Visibility = Visibility.Collapsed;
+            PrintActions.Visibility = Visibility.Collapsed;
+            BadgeActions.Visibility = Visibility.Collapsed;
         }
     }
 
@@ -89,8 +89,8 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         StatePillText.Foreground = Fmt.PillFg(a.CurrentState);
         StatePillText.Text = a.CurrentState switch
         {
-            Gatekeeper.Domain.AttendeeState.In => "INSIDE",
-            Gatekeeper.Domain.AttendeeState.Out => "LEFT",
+            AttendeeState.In => "INSIDE",
+            AttendeeState.Out => "LEFT",
             _ => "NOT ARRIVED",
         };
         CountryText.Text = $"{Fmt.CountryName(a.CountryCode)} ({a.CountryCode})";
@@ -101,18 +101,18 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             $"Registered {a.CreatedAt.LocalDateTime:d MMM yyyy, HH:mm}" +
             (a.LastScanAt is { } last ? $" · last scan {last.LocalDateTime:d MMM HH:mm}" : "") +
             (string.IsNullOrWhiteSpace(a.ExternalId) ? "" : $" · external id {a.ExternalId}");
-        (Pills.Visibility, Facts.Visibility) = (Microsoft.UI.Xaml.Visibility.Visible, Microsoft.UI.Xaml.Visibility.Visible);
+        (Pills.Visibility, Facts.Visibility) = (Visibility.Visible, Visibility.Visible);
         PrintBadgeButton.IsEnabled = PreviewButton.IsEnabled = true;
         PrintTarget.Text = $"Prints on: {PrintFlow.Describe()}";
         BadgeInfo.Text = Fmt.Badge(a.BadgeStatus, a.BadgeVersion);
-        DeleteButton.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-        StateInfo.Text = a.CurrentState == Gatekeeper.Domain.AttendeeState.None
+        DeleteButton.Visibility = Visibility.Visible;
+        StateInfo.Text = a.CurrentState == AttendeeState.None
             ? "Not arrived"
             : $"{a.CurrentState} · last scan {a.LastScanAt?.LocalDateTime:g}";
         SetBadgeButtons(true);
         // A loaded photo stays in place on rebind. Initials are shown only while no photo is
         // visible.
-        if (Photo.Visibility != Microsoft.UI.Xaml.Visibility.Visible)
+        if (Photo.Visibility != Visibility.Visible)
         {
             ShowInitials();
         }
@@ -129,8 +129,8 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         // removes it. For example "Ada" and "" gives "A", and two empty names give an empty
         // string.
         PhotoInitials.Text = $"{(first.Length > 0 ? first[0] : ' ')}{(last.Length > 0 ? last[0] : ' ')}".Trim().ToUpperInvariant();
-        PhotoInitials.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-        Photo.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+        PhotoInitials.Visibility = Visibility.Visible;
+        Photo.Visibility = Visibility.Collapsed;
         PhotoButton.Content = "Upload photo…";
     }
 
@@ -157,8 +157,8 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
         await bitmap.SetSourceAsync(stream);
         Photo.Source = bitmap;
-        Photo.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-        PhotoInitials.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+        Photo.Visibility = Visibility.Visible;
+        PhotoInitials.Visibility = Visibility.Collapsed;
         PhotoButton.Content = "Replace photo…";
     }
 
@@ -323,7 +323,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
         }
         var reason = new ComboBox
         {
-            ItemsSource = Enum.GetValues<Gatekeeper.Domain.ReissueReason>(),
+            ItemsSource = Enum.GetValues<ReissueReason>(),
             SelectedIndex = 0,
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
@@ -345,7 +345,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             // Re-issuing revokes the current badge. The attendee is fetched again afterwards,
             // because this call returns only the new token.
             var token = await AppState.Api.ReissueBadgeAsync(AppState.CurrentEvent!.Id, _attendee!.Id,
-                new ReissueRequest((Gatekeeper.Domain.ReissueReason)reason.SelectedItem,
+                new ReissueRequest((ReissueReason)reason.SelectedItem,
                     string.IsNullOrWhiteSpace(note.Text) ? null : note.Text));
             TokenText.Text = Fmt.BadgeCode(token.Payload);
             // The attendee is fetched again after the re-issue, so the rebind and QR reload below
@@ -403,8 +403,8 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
             await bitmap.SetSourceAsync(stream);
             QrImage.Source = bitmap;
-            QrImage.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            QrPlaceholder.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            QrImage.Visibility = Visibility.Visible;
+            QrPlaceholder.Visibility = Visibility.Collapsed;
             QrDownloadButton.IsEnabled = true;
         }
         catch (Exception ex)
@@ -471,7 +471,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
                 Width = 380,
                 Children =
                 {
-                    new Microsoft.UI.Xaml.Controls.TextBlock
+                    new TextBlock
                     {
                         TextWrapping = TextWrapping.Wrap,
                         Text = "This removes the attendee from the event and revokes their badge, "
@@ -532,7 +532,7 @@ public sealed partial class AttendeeDetailPage : Microsoft.UI.Xaml.Controls.Page
             await PrintFlow.PrintAsync(pdf, printer, $"Badge · {_attendee.FirstName} {_attendee.LastName}");
             // The badge is marked printed only while it is NotPrinted, and only after PrintAsync has
             // returned.
-            if (_attendee.BadgeStatus == Gatekeeper.Domain.BadgeStatus.NotPrinted)
+            if (_attendee.BadgeStatus == BadgeStatus.NotPrinted)
             {
                 // Mark this badge as printed.
                 _attendee = await AppState.Api.MarkBadgePrintedAsync(AppState.CurrentEvent.Id, _attendee.Id);

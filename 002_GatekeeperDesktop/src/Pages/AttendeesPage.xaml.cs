@@ -173,7 +173,7 @@ public sealed partial class AttendeesPage : Page
                 : $" Not matched ({result.Unmatched.Count}): {string.Join(", ", result.Unmatched.Take(8))}" +
                   (result.Unmatched.Count > 8 ? "…" : "") + ". Name files \"Lastname Firstname.jpg\" or as in the Photo file column.";
             ShowNotice(result.Unmatched.Count == 0 ? InfoBarSeverity.Success : InfoBarSeverity.Warning,
-                $"{result.Matched} photo(s) added", (unmatched).Trim());
+                $"{result.Matched} photo(s) added", unmatched.Trim());
             // Reloads so the rows reflect the photos that were just added.
             await LoadAsync();
         }

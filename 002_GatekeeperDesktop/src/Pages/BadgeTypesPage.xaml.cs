@@ -90,7 +90,7 @@ public sealed partial class BadgeTypesPage : Page
             BadgeTypeName.Text.Trim(),
             (BadgeTemplate.SelectedItem as BadgeTemplateDto)?.Id ?? 0,
             map,
-            roleId == Guid.Empty ? (Guid?)null : roleId,
+            roleId == Guid.Empty ? null : roleId,
             IsDefault.IsChecked ?? false,
             0);
     }

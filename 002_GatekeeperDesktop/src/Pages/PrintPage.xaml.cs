@@ -53,9 +53,8 @@ public sealed partial class PrintPage : Page
             string? country = string.IsNullOrWhiteSpace(Country.Text) ? null : Country.Text.Trim().ToUpperInvariant();
             // Guid.Empty, the "any" sentinel, means no role filter.
             AttendeeQuery query = new(country, roleId == Guid.Empty ? null : roleId, null, badgeStatus, null, Page: 1, PageSize: 50);
-            var job = await AppState.Api.CreatePrintJobAsync(AppState.CurrentEvent.Id, new CreatePrintJobRequest(
+            _job = await AppState.Api.CreatePrintJobAsync(AppState.CurrentEvent.Id, new CreatePrintJobRequest(
                 string.IsNullOrWhiteSpace(JobName.Text) ? null : JobName.Text.Trim(), null, query));
-            _job = job;
             await LoadJobsAsync();
             Show(_job);
             _poll.Start();
@@ -63,7 +62,7 @@ public sealed partial class PrintPage : Page
         catch (Exception ex) { Status.Text = Fmt.Error(ex); }
     }
 
-    async void Jobs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    void Jobs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (Jobs.SelectedItem is not PrintJobDto job) return;
         _job = job;
@@ -72,7 +71,6 @@ public sealed partial class PrintPage : Page
         // over from the job shown before.
         if (job.Status is PrintJobStatus.Queued or PrintJobStatus.Rendering) _poll.Start();
         else _poll.Stop();
-        await Task.CompletedTask;
     }
 
     async Task RefreshJobAsync()
@@ -183,7 +181,7 @@ public sealed partial class PrintPage : Page
             await PrintFlow.PrintAsync(pdf, printer, $"Badges · {_job.Name}");
 
             // The operator confirms the badges came out, which marks them printed.
-            var confirm = new Microsoft.UI.Xaml.Controls.ContentDialog
+            var confirm = new ContentDialog
             {
                 Title = "Did the badges print?",
                 Content = $"The job was sent to {printer}. Confirm when the badges have come out, to mark them as printed.",
@@ -193,7 +191,7 @@ public sealed partial class PrintPage : Page
             };
             // The job is marked printed only on an explicit yes. "Not yet" or closing the dialog
             // leaves its state as it was.
-            if (await confirm.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+            if (await confirm.ShowAsync() == ContentDialogResult.Primary)
             {
                 await AppState.Api.MarkPrintJobPrintedAsync(AppState.CurrentEvent.Id, _job.Id);
                 await RefreshJobAsync();
